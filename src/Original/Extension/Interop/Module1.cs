@@ -2,6 +2,9 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
+  internal static unsafe byte* jf;
+  internal static unsafe captureDevices* it;
+
   internal static unsafe void bnr()
   {
     if (jf != null) {
@@ -10,6 +13,14 @@ internal partial class Module1
         }
         free((void*)jf);
         jf = null;
+    }
+  }
+
+  internal static unsafe void ccg(captureDevices* c, byte* buffer)
+  {
+    if (c->framebuf == buffer) {
+      c->framebuf = (void*)0x0;
+      bob(c);
     }
   }
 
@@ -53,6 +64,32 @@ internal partial class Module1
     return boi(c);
   }
 
+  internal static unsafe void bob(captureDevices* c)
+  {
+    if (c->VCBpreAlloc == 0) {
+      free(c->framebuf);
+      c->framebuf = (void*)0x0;
+    }
+    c->Isca = 0;
+    c->framecount = -1;
+  }
+
+  internal static unsafe int boi(captureDevices* c)
+  {
+    if ((c->xsize <= 0) || (c->ysize <= 0)) {
+      return -1;
+    }
+    if (c->VCBpreAlloc == 0) {
+      c->framebuf = malloc((uint)(c->xsize * c->ysize * (c->useYUY2 != 0 ? 2 : 4)));
+    }
+    if (c->framebuf == null) {
+      return -1;
+    }
+    c->Isca = 1;
+    c->framecount = 0;
+    return 0;
+  }
+
   internal static unsafe int bos(char* pszDest, uint cchDest, uint cchMax)
   {
     int result = 0;
@@ -90,14 +127,14 @@ internal partial class Module1
 
   internal static unsafe _bstr_t* bpa(_bstr_t* c, sbyte* s)
   {
-    _bstr_t.Data_t* data = (_bstr_t.Data_t*)@new(12u);
+    _bstr_t.Data_t* data = (_bstr_t.Data_t*)@new((uint)sizeof(_bstr_t.Data_t));
     bool constructed = false;
     _bstr_t.Data_t* result;
     try {
       if (data != null) {
-        *(int*)((byte*)data + 4) = 0;
-        *(int*)((byte*)data + 8) = 1;
-        *(char**)data = cif(s);
+        *(sbyte**)((byte*)data + sizeof(void*)) = null;
+        *(int*)((byte*)data + 2 * sizeof(void*)) = 1;
+        *(char**)data = alloc_bstr(s);
         result = data;
       }
       else {
@@ -119,13 +156,13 @@ internal partial class Module1
 
   internal static unsafe _bstr_t* bpa(_bstr_t* c, char* s)
   {
-    _bstr_t.Data_t* data = (_bstr_t.Data_t*)@new(12u);
+    _bstr_t.Data_t* data = (_bstr_t.Data_t*)@new((uint)sizeof(_bstr_t.Data_t));
     bool constructed = false;
     _bstr_t.Data_t* result;
     try {
       if (data != null) {
-        *(int*)((byte*)data + 4) = 0;
-        *(int*)((byte*)data + 8) = 1;
+        *(sbyte**)((byte*)data + sizeof(void*)) = null;
+        *(int*)((byte*)data + 2 * sizeof(void*)) = 1;
         char* wide = SysAllocString(s);
         *(char**)data = wide;
         if ((wide == null) && (s != null)) {
@@ -152,10 +189,20 @@ internal partial class Module1
 
   internal static unsafe void bpb(_bstr_t* c)
   {
-    uint data = *(uint*)c;
-    if (data != 0u) {
+    _bstr_t.Data_t* data = *(_bstr_t.Data_t**)c;
+    if (data != null) {
       bpc(data);
-      *(uint*)c = 0u;
+      *(_bstr_t.Data_t**)c = null;
+    }
+  }
+
+  internal static unsafe void bpc(_bstr_t.Data_t* c)
+  {
+    int* count = (int*)((byte*)c + 2 * sizeof(void*));
+    *count = *count - 1;
+    if (*count == 0) {
+      bpd(c);
+      delete(c);
     }
   }
 
@@ -166,10 +213,10 @@ internal partial class Module1
       SysFreeString(wide);
       *(char**)c = null;
     }
-    sbyte* narrow = *(sbyte**)((byte*)c + 4);
+    sbyte* narrow = *(sbyte**)((byte*)c + sizeof(void*));
     if (narrow != null) {
       delete(narrow);
-      *(sbyte**)((byte*)c + 4) = null;
+      *(sbyte**)((byte*)c + sizeof(void*)) = null;
     }
   }
 
@@ -225,6 +272,36 @@ internal partial class Module1
   {
   }
 
+  internal static unsafe void bqw(dxva2* c)
+  {
+    byte* entry = (byte*)c + 1628;
+    for (uint index = 0u; index < *(uint*)((byte*)c + 1356); index++)
+    {
+      delete(*(IDirect3DSurface9**)entry);
+      entry += 12;
+    }
+    *(uint*)((byte*)c + 1356) = 0u;
+    *(int*)((byte*)c + 1200) = 0;
+  }
+
+  internal static unsafe int bqx(dxva2* c)
+  {
+    uint count = (uint)((sizeof(dxva2) - 1628) / 12);
+    byte* entry = (byte*)c + 1628;
+    for (uint index = 0u; index < count; index++)
+    {
+      IDirect3DSurface9* surface = (IDirect3DSurface9*)@new((uint)sizeof(IDirect3DSurface9));
+      surface->Width = *(int*)((byte*)c + 1348);
+      surface->Height = *(int*)((byte*)c + 1352);
+      *(IDirect3DSurface9**)entry = surface;
+      *(int*)(entry + 8) = 0;
+      entry += 12;
+    }
+    *(uint*)((byte*)c + 1356) = count;
+    *(int*)((byte*)c + 1200) = 1;
+    return 0;
+  }
+
   internal static unsafe void bqz(dxva2* c, Picture* pic)
   {
     IDirect3DSurface9* surface = *(IDirect3DSurface9**)((byte*)pic + 12);
@@ -240,7 +317,7 @@ internal partial class Module1
     *(int*)pic = 0;
     *(int*)((byte*)pic + 4) = 0;
     *(int*)((byte*)pic + 8) = 0;
-    *(int*)((byte*)pic + 12) = 0;
+    *(void**)((byte*)pic + 12) = null;
   }
 
   internal static unsafe int brb(dxva2* c, int width, int height)
