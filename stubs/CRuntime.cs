@@ -17,12 +17,12 @@ internal partial class Module1
 
   internal static unsafe void* @new(uint size)
   {
-    return NativeMemory.Alloc(size);
+    return malloc(size);
   }
 
   internal static unsafe void delete(void* memory)
   {
-    NativeMemory.Free(memory);
+    free(memory);
   }
 
   internal static unsafe int strcpy_s(sbyte* dest, uint size, sbyte* src)
