@@ -40,7 +40,8 @@ internal partial class Module1
 
   internal static unsafe int MultiByteToWideChar(uint codePage, uint flags, sbyte* src, int srcLength, char* dest, int destLength)
   {
-    return Encoding.GetEncoding((int)codePage).GetChars((byte*)src, srcLength, dest, destLength);
+    Encoding encoding = Encoding.GetEncoding((int)codePage);
+    return destLength == 0 ? encoding.GetCharCount((byte*)src, srcLength) : encoding.GetChars((byte*)src, srcLength, dest, destLength);
   }
 
   internal static unsafe void* CoTaskMemAlloc(uint size)

@@ -79,6 +79,7 @@ public class ModuleTests
       Marshal.FreeCoTaskMem((nint)copy);
     }
     Assert.Equal("h\u00e9llo", new string(narrow.data->wide));
+    Assert.Equal("h\u00e9llo", Marshal.PtrToStringBSTR((nint)narrow.data->wide));
     Assert.Equal("wide", new string(wide.data->wide));
     Module1.bpb(&narrow);
     Assert.True(narrow.data == null);

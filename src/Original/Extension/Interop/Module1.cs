@@ -225,9 +225,10 @@ internal partial class Module1
     char* result = null;
     if (c != null) {
       int length = lstrlenA(c);
-      result = SysAllocStringLen(null, (uint)length);
+      int wideLength = MultiByteToWideChar(65001u, 0u, c, length, null, 0);
+      result = SysAllocStringLen(null, (uint)wideLength);
       if (result != null) {
-        MultiByteToWideChar(65001u, 0u, c, length, result, length);
+        MultiByteToWideChar(65001u, 0u, c, length, result, wideLength);
       }
     }
     return result;
