@@ -2,25 +2,25 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
-  internal static unsafe byte* jf;
-  internal static unsafe captureDevices* it;
+  internal static unsafe byte* prealloc_framebuf;
+  internal static unsafe captureDevices* prealloc_device;
 
-  internal static unsafe void bnr()
+  internal static unsafe void free_prealloc_framebuf()
   {
-    if (jf != null) {
-        if (it != null) {
-            ccg(it, jf);
+    if (prealloc_framebuf != null) {
+        if (prealloc_device != null) {
+            captureDevices_release_buffer(prealloc_device, prealloc_framebuf);
         }
-        free((void*)jf);
-        jf = null;
+        free((void*)prealloc_framebuf);
+        prealloc_framebuf = null;
     }
   }
 
-  internal static unsafe void ccg(captureDevices* c, byte* buffer)
+  internal static unsafe void captureDevices_release_buffer(captureDevices* c, byte* buffer)
   {
     if (c->framebuf == buffer) {
       c->framebuf = (void*)0x0;
-      bob(c);
+      captureDevices_close(c);
     }
   }
 
@@ -38,7 +38,7 @@ internal partial class Module1
     return 1;
   }
 
-  internal static unsafe captureDevices* bny(captureDevices* c)
+  internal static unsafe captureDevices* captureDevices_init(captureDevices* c)
   {
     c->framecount = -1;
     c->Isca = 0;
@@ -54,17 +54,17 @@ internal partial class Module1
     return c;
   }
 
-  internal static unsafe void bnz(captureDevices* c)
+  internal static unsafe void captureDevices_destroy(captureDevices* c)
   {
   }
 
-  internal static unsafe int boa(captureDevices *c)
+  internal static unsafe int captureDevices_reopen(captureDevices *c)
   {
-    bob(c);
-    return boi(c);
+    captureDevices_close(c);
+    return captureDevices_open(c);
   }
 
-  internal static unsafe void bob(captureDevices* c)
+  internal static unsafe void captureDevices_close(captureDevices* c)
   {
     if (c->VCBpreAlloc == 0) {
       free(c->framebuf);
@@ -74,7 +74,7 @@ internal partial class Module1
     c->framecount = -1;
   }
 
-  internal static unsafe int boi(captureDevices* c)
+  internal static unsafe int captureDevices_open(captureDevices* c)
   {
     if ((c->xsize <= 0) || (c->ysize <= 0)) {
       return -1;

@@ -8,26 +8,26 @@ public class ModuleTests
   public unsafe void CaptureDeviceOpensReopensAndGivesBackTheModuleBuffer()
   {
     captureDevices device;
-    Module1.bny(&device);
+    Module1.captureDevices_init(&device);
     device.xsize = 4;
     device.ysize = 2;
     device.useYUY2 = 1;
-    Assert.Equal(0, Module1.boa(&device));
+    Assert.Equal(0, Module1.captureDevices_reopen(&device));
     Assert.True(device.framebuf != null);
     Assert.Equal(1, device.Isca);
     Assert.Equal(0, device.framecount);
-    Module1.bob(&device);
+    Module1.captureDevices_close(&device);
     Assert.True(device.framebuf == null);
 
-    Module1.jf = (byte*)Module1.malloc(32u);
-    Module1.it = &device;
+    Module1.prealloc_framebuf = (byte*)Module1.malloc(32u);
+    Module1.prealloc_device = &device;
     device.VCBpreAlloc = 1;
-    device.framebuf = Module1.jf;
-    Assert.Equal(0, Module1.boa(&device));
-    Assert.True(device.framebuf == Module1.jf);
-    Module1.bnr();
-    Module1.it = null;
-    Assert.True(Module1.jf == null);
+    device.framebuf = Module1.prealloc_framebuf;
+    Assert.Equal(0, Module1.captureDevices_reopen(&device));
+    Assert.True(device.framebuf == Module1.prealloc_framebuf);
+    Module1.free_prealloc_framebuf();
+    Module1.prealloc_device = null;
+    Assert.True(Module1.prealloc_framebuf == null);
     Assert.True(device.framebuf == null);
     Assert.Equal(0, device.Isca);
     Assert.Equal(-1, device.framecount);
@@ -37,9 +37,9 @@ public class ModuleTests
   public unsafe void CaptureDeviceRefusesZeroSize()
   {
     captureDevices device;
-    Module1.bny(&device);
+    Module1.captureDevices_init(&device);
     device.ysize = 2;
-    Assert.Equal(-1, Module1.boa(&device));
+    Assert.Equal(-1, Module1.captureDevices_reopen(&device));
     Assert.Equal(0, device.Isca);
   }
 
