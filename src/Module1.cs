@@ -90,7 +90,7 @@ internal partial class Module1
     return 0;
   }
 
-  internal static unsafe int bos(char* pszDest, uint cchDest, uint cchMax)
+  internal static unsafe int StringValidateDestW(char* pszDest, uint cchDest, uint cchMax)
   {
     int result = 0;
     if ((cchDest == 0) || (cchMax < cchDest)) {
@@ -99,7 +99,7 @@ internal partial class Module1
     return result;
   }
 
-  internal static unsafe int bot(char* pszDest, uint cchDest, uint* pcchNewDestLength, char* pszFormat, sbyte* argList)
+  internal static unsafe int StringVPrintfWorkerW(char* pszDest, uint cchDest, uint* pcchNewDestLength, char* pszFormat, sbyte* argList)
   {
     int result = 0;
     uint maxLength = cchDest - 1u;

@@ -54,15 +54,15 @@ public class ModuleTests
     {
       args[0] = (nint)name;
       args[1] = 42;
-      Assert.Equal(0, Module1.bos(buffer, 16u, 2147483647u));
-      Assert.Equal(0, Module1.bot(buffer, 16u, &length, format, (sbyte*)args));
+      Assert.Equal(0, Module1.StringValidateDestW(buffer, 16u, 2147483647u));
+      Assert.Equal(0, Module1.StringVPrintfWorkerW(buffer, 16u, &length, format, (sbyte*)args));
       Assert.Equal("w=42%", new string(buffer));
       Assert.Equal(5u, length);
-      Assert.Equal(-2147024774, Module1.bot(buffer, 4u, &length, format, (sbyte*)args));
+      Assert.Equal(-2147024774, Module1.StringVPrintfWorkerW(buffer, 4u, &length, format, (sbyte*)args));
       Assert.Equal("w=4", new string(buffer));
       Assert.Equal(3u, length);
     }
-    Assert.Equal(-2147024809, Module1.bos(buffer, 0u, 2147483647u));
+    Assert.Equal(-2147024809, Module1.StringValidateDestW(buffer, 0u, 2147483647u));
   }
 
   [Fact]
