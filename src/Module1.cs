@@ -125,7 +125,7 @@ internal partial class Module1
     return result;
   }
 
-  internal static unsafe _bstr_t* bpa(_bstr_t* c, sbyte* s)
+  internal static unsafe _bstr_t* _bstr_t_init(_bstr_t* c, sbyte* s)
   {
     _bstr_t.Data_t* data = (_bstr_t.Data_t*)@new((uint)sizeof(_bstr_t.Data_t));
     bool constructed = false;
@@ -154,7 +154,7 @@ internal partial class Module1
     return c;
   }
 
-  internal static unsafe _bstr_t* bpa(_bstr_t* c, char* s)
+  internal static unsafe _bstr_t* _bstr_t_init(_bstr_t* c, char* s)
   {
     _bstr_t.Data_t* data = (_bstr_t.Data_t*)@new((uint)sizeof(_bstr_t.Data_t));
     bool constructed = false;
@@ -187,26 +187,26 @@ internal partial class Module1
     return c;
   }
 
-  internal static unsafe void bpb(_bstr_t* c)
+  internal static unsafe void _bstr_t_release(_bstr_t* c)
   {
     _bstr_t.Data_t* data = *(_bstr_t.Data_t**)c;
     if (data != null) {
-      bpc(data);
+      Data_t_release(data);
       *(_bstr_t.Data_t**)c = null;
     }
   }
 
-  internal static unsafe void bpc(_bstr_t.Data_t* c)
+  internal static unsafe void Data_t_release(_bstr_t.Data_t* c)
   {
     int* count = (int*)((byte*)c + 2 * sizeof(void*));
     *count = *count - 1;
     if (*count == 0) {
-      bpd(c);
+      Data_t_free(c);
       delete(c);
     }
   }
 
-  internal static unsafe void bpd(_bstr_t.Data_t* c)
+  internal static unsafe void Data_t_free(_bstr_t.Data_t* c)
   {
     char* wide = *(char**)c;
     if (wide != null) {

@@ -72,8 +72,8 @@ public class ModuleTests
     fixed (byte* utf8 = "h\u00e9llo\0"u8)
     fixed (char* text = "wide")
     {
-      Module1.bpa(&narrow, (sbyte*)utf8);
-      Module1.bpa(&wide, text);
+      Module1._bstr_t_init(&narrow, (sbyte*)utf8);
+      Module1._bstr_t_init(&wide, text);
       sbyte* copy = Module1.copy_string((sbyte*)utf8);
       Assert.Equal("h\u00e9llo", Marshal.PtrToStringUTF8((nint)copy));
       Marshal.FreeCoTaskMem((nint)copy);
@@ -81,15 +81,15 @@ public class ModuleTests
     Assert.Equal("h\u00e9llo", new string(narrow.data->wide));
     Assert.Equal("h\u00e9llo", Marshal.PtrToStringBSTR((nint)narrow.data->wide));
     Assert.Equal("wide", new string(wide.data->wide));
-    Module1.bpb(&narrow);
+    Module1._bstr_t_release(&narrow);
     Assert.True(narrow.data == null);
 
     shared = wide;
     wide.data->count = 2;
-    Module1.bpb(&wide);
+    Module1._bstr_t_release(&wide);
     Assert.Equal(1, shared.data->count);
     Assert.Equal("wide", new string(shared.data->wide));
-    Module1.bpb(&shared);
+    Module1._bstr_t_release(&shared);
   }
 
   [Fact]
