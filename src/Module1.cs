@@ -264,16 +264,16 @@ internal partial class Module1
     return difference < 0 ? 1 : 0;
   }
 
-  internal static unsafe dxva2* bqk(dxva2* c)
+  internal static unsafe dxva2* dxva2_init(dxva2* c)
   {
     return c;
   }
 
-  internal static unsafe void bqm(dxva2* c)
+  internal static unsafe void dxva2_destroy(dxva2* c)
   {
   }
 
-  internal static unsafe void bqw(dxva2* c)
+  internal static unsafe void dxva2_free_surfaces(dxva2* c)
   {
     byte* entry = (byte*)c + 1628;
     for (uint index = 0u; index < *(uint*)((byte*)c + 1356); index++)
@@ -285,7 +285,7 @@ internal partial class Module1
     *(int*)((byte*)c + 1200) = 0;
   }
 
-  internal static unsafe int bqx(dxva2* c)
+  internal static unsafe int dxva2_alloc_surfaces(dxva2* c)
   {
     uint count = (uint)((sizeof(dxva2) - 1628) / 12);
     byte* entry = (byte*)c + 1628;
@@ -303,7 +303,7 @@ internal partial class Module1
     return 0;
   }
 
-  internal static unsafe void bqz(dxva2* c, Picture* pic)
+  internal static unsafe void dxva2_release_picture(dxva2* c, Picture* pic)
   {
     IDirect3DSurface9* surface = *(IDirect3DSurface9**)((byte*)pic + 12);
     byte* entry = (byte*)c + 1636;
@@ -321,17 +321,17 @@ internal partial class Module1
     *(void**)((byte*)pic + 12) = null;
   }
 
-  internal static unsafe int brb(dxva2* c, int width, int height)
+  internal static unsafe int dxva2_resize(dxva2* c, int width, int height)
   {
     if (!(((*(int*)((byte*)c + 1348) == width) && (*(int*)((byte*)c + 1352) == height)) &&
         (*(int*)((byte*)c + 1200) != 0)))
     {
-      bqw(c);
+      dxva2_free_surfaces(c);
       if ((0 < width) && (0 < height))
       {
         *(int*)((byte*)c + 1348) = width;
         *(int*)((byte*)c + 1352) = height;
-        if (bqx(c) != 0)
+        if (dxva2_alloc_surfaces(c) != 0)
           return -1;
       }
       else {

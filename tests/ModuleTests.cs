@@ -125,7 +125,7 @@ public class ModuleTests
   public unsafe void SurfacePoolFollowsTheSize()
   {
     dxva2* c = (dxva2*)NativeMemory.AllocZeroed((nuint)sizeof(dxva2));
-    Assert.Equal(0, Module1.brb(c, 64, 32));
+    Assert.Equal(0, Module1.dxva2_resize(c, 64, 32));
     uint surfaces = *(uint*)((byte*)c + 1356);
     Assert.True(surfaces > 0u);
     for (int index = 0; index < surfaces; index++)
@@ -136,13 +136,13 @@ public class ModuleTests
     }
 
     *Count(c, 0) = 5;
-    Assert.Equal(0, Module1.brb(c, 64, 32));
+    Assert.Equal(0, Module1.dxva2_resize(c, 64, 32));
     Assert.Equal(5, *Count(c, 0));
-    Assert.Equal(0, Module1.brb(c, 128, 32));
+    Assert.Equal(0, Module1.dxva2_resize(c, 128, 32));
     Assert.Equal(128, Surface(c, 0)->Width);
     Assert.Equal(0, *Count(c, 0));
 
-    Assert.Equal(-1, Module1.brb(c, 0, 32));
+    Assert.Equal(-1, Module1.dxva2_resize(c, 0, 32));
     Assert.Equal(0, *(int*)((byte*)c + 1200));
     Assert.Equal(0u, *(uint*)((byte*)c + 1356));
     NativeMemory.Free(c);
@@ -152,16 +152,16 @@ public class ModuleTests
   public unsafe void ReleasingAPictureLowersOnlyItsSurface()
   {
     dxva2* c = (dxva2*)NativeMemory.AllocZeroed((nuint)sizeof(dxva2));
-    Module1.brb(c, 64, 32);
+    Module1.dxva2_resize(c, 64, 32);
     *Count(c, 0) = 1;
     *Count(c, 1) = 1;
     Picture* pic = (Picture*)NativeMemory.AllocZeroed((nuint)sizeof(Picture));
     *(IDirect3DSurface9**)((byte*)pic + 12) = Surface(c, 1);
-    Module1.bqz(c, pic);
+    Module1.dxva2_release_picture(c, pic);
     Assert.Equal(1, *Count(c, 0));
     Assert.Equal(0, *Count(c, 1));
     Assert.True(*(void**)((byte*)pic + 12) == null);
-    Module1.bqw(c);
+    Module1.dxva2_free_surfaces(c);
     NativeMemory.Free(pic);
     NativeMemory.Free(c);
   }
