@@ -1,6 +1,8 @@
+using System.Runtime.InteropServices;
+
 internal partial class Module1
 {
-    internal static unsafe void TransformImage_MyNV12(byte* pDst, System.Int32 dstStride, byte* pSrc, System.Int32 srcStride, uint dwWidthInPixels, uint dwHeightInPixels, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool flip)
+    internal static unsafe void TransformImage_MyNV12(byte* pDst, int dstStride, byte* pSrc, int srcStride, uint dwWidthInPixels, uint dwHeightInPixels, [MarshalAs(UnmanagedType.U1)] bool flip)
     {
         byte* pSrcLuma = pSrc;
         byte* pSrcChroma = pSrc + srcStride * (int)dwHeightInPixels;
@@ -52,7 +54,7 @@ internal partial class Module1
                 green = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
                 c = red0 + y00;
                 red = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
-                *pDst0++ = (uint)(((int)red << 8 | (int)green) << 8 | (int)blue);
+                *pDst0++ = (uint)((red << 8 | green) << 8 | blue);
 
                 c = blue0 + y01;
                 blue = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
@@ -60,7 +62,7 @@ internal partial class Module1
                 green = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
                 c = red0 + y01;
                 red = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
-                *pDst0++ = (uint)(((int)red << 8 | (int)green) << 8 | (int)blue);
+                *pDst0++ = (uint)((red << 8 | green) << 8 | blue);
 
                 c = blue1 + y02;
                 blue = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
@@ -68,7 +70,7 @@ internal partial class Module1
                 green = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
                 c = red1 + y02;
                 red = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
-                *pDst0++ = (uint)(((int)red << 8 | (int)green) << 8 | (int)blue);
+                *pDst0++ = (uint)((red << 8 | green) << 8 | blue);
 
                 c = blue1 + y03;
                 blue = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
@@ -76,7 +78,7 @@ internal partial class Module1
                 green = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
                 c = red1 + y03;
                 red = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
-                *pDst0++ = (uint)(((int)red << 8 | (int)green) << 8 | (int)blue);
+                *pDst0++ = (uint)((red << 8 | green) << 8 | blue);
 
                 c = blue0 + y10;
                 blue = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
@@ -84,7 +86,7 @@ internal partial class Module1
                 green = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
                 c = red0 + y10;
                 red = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
-                *pDst1++ = (uint)(((int)red << 8 | (int)green) << 8 | (int)blue);
+                *pDst1++ = (uint)((red << 8 | green) << 8 | blue);
 
                 c = blue0 + y11;
                 blue = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
@@ -92,7 +94,7 @@ internal partial class Module1
                 green = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
                 c = red0 + y11;
                 red = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
-                *pDst1++ = (uint)(((int)red << 8 | (int)green) << 8 | (int)blue);
+                *pDst1++ = (uint)((red << 8 | green) << 8 | blue);
 
                 c = blue1 + y12;
                 blue = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
@@ -100,7 +102,7 @@ internal partial class Module1
                 green = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
                 c = red1 + y12;
                 red = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
-                *pDst1++ = (uint)(((int)red << 8 | (int)green) << 8 | (int)blue);
+                *pDst1++ = (uint)((red << 8 | green) << 8 | blue);
 
                 c = blue1 + y13;
                 blue = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
@@ -108,7 +110,7 @@ internal partial class Module1
                 green = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
                 c = red1 + y13;
                 red = (byte)(c < 0 ? 0 : (c > 65535 ? 255 : c >> 8));
-                *pDst1++ = (uint)(((int)red << 8 | (int)green) << 8 | (int)blue);
+                *pDst1++ = (uint)((red << 8 | green) << 8 | blue);
             }
             pDstLine += dstRowPairOffset;
             pSrcLuma += srcRowPairOffset;

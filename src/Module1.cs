@@ -11,7 +11,7 @@ internal partial class Module1
         if (prealloc_device != null) {
             captureDevices_release_buffer(prealloc_device, prealloc_framebuf);
         }
-        free((void*)prealloc_framebuf);
+        free(prealloc_framebuf);
         prealloc_framebuf = null;
     }
   }
@@ -19,7 +19,7 @@ internal partial class Module1
   internal static unsafe void captureDevices_release_buffer(captureDevices* c, byte* buffer)
   {
     if (c->framebuf == buffer) {
-      c->framebuf = (void*)0x0;
+      c->framebuf = null;
       captureDevices_close(c);
     }
   }
@@ -43,8 +43,8 @@ internal partial class Module1
     c->framecount = -1;
     c->Isca = 0;
     c->rtype = 1;
-    c->hThread = (void*)0x0;
-    c->framebuf = (void*)0x0;
+    c->hThread = null;
+    c->framebuf = null;
     c->xsize = 0;
     c->ysize = 0;
     c->useYUY2 = 0;
@@ -68,7 +68,7 @@ internal partial class Module1
   {
     if (c->VCBpreAlloc == 0) {
       free(c->framebuf);
-      c->framebuf = (void*)0x0;
+      c->framebuf = null;
     }
     c->Isca = 0;
     c->framecount = -1;
@@ -220,15 +220,15 @@ internal partial class Module1
     }
   }
 
-  internal static unsafe char* alloc_bstr(sbyte* c)
+  internal static unsafe char* alloc_bstr(sbyte* s)
   {
     char* result = null;
-    if (c != null) {
-      int length = lstrlenA(c);
-      int wideLength = MultiByteToWideChar(65001u, 0u, c, length, null, 0);
+    if (s != null) {
+      int length = lstrlenA(s);
+      int wideLength = MultiByteToWideChar(65001u, 0u, s, length, null, 0);
       result = SysAllocStringLen(null, (uint)wideLength);
       if (result != null) {
-        MultiByteToWideChar(65001u, 0u, c, length, result, wideLength);
+        MultiByteToWideChar(65001u, 0u, s, length, result, wideLength);
       }
     }
     return result;
@@ -245,12 +245,7 @@ internal partial class Module1
     }
     sbyte* copy = (sbyte*)CoTaskMemAlloc((uint)(end - ori + 1));
     if (copy != null) {
-      sbyte* last = ori;
-      while (*last != 0) {
-        last++;
-      }
-      int length = (int)(last - ori);
-      strcpy_s(copy, (uint)(length + 1), ori);
+      strcpy_s(copy, (uint)(end - ori + 1), ori);
     }
     return copy;
   }
